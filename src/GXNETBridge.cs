@@ -411,9 +411,9 @@ namespace Geosoft.Bridging
             else
             {
                 Assembly loaded = Assembly.LoadFrom(path);
-                // The loaded assembly is returned only when its full name differs from the
-                // requested one. When the names match exactly, the result is null.
-                if (string.Compare(loaded.FullName, args.Name) != 0)
+                // The loaded assembly is returned only when its full name is the requested one.
+                // When the names differ, the result is null.
+                if (string.Compare(loaded.FullName, args.Name) == 0)
                 {
                     result = loaded;
                 }

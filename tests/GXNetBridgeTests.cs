@@ -179,6 +179,21 @@ namespace Geosoft.Bridging.Tests
         }
 
         [Fact]
+        public void SetModulePaths_DependencyInModuleFolderLoads()
+        {
+            string dependency = Path.Combine(this.m_szFolder, "Dep.dll");
+            string library = Path.Combine(this.m_szFolder, "library", "Mod.dll");
+            Directory.CreateDirectory(Path.GetDirectoryName(library));
+            CSharpCodeProvider compiler = new CSharpCodeProvider();
+            Assert.Empty(compiler.CompileAssemblyFromSource(new CompilerParameters(new string[0], dependency), "public class Dep { public static string Value() { return \"from Dep\"; } }").Errors);
+            Assert.Empty(compiler.CompileAssemblyFromSource(new CompilerParameters(new string[] { dependency }, library), "public class Mod { public static string Run(object hGX) { return Dep.Value(); } }").Errors);
+            GXNetBridge.SetModulePaths(this.m_szFolder);
+            bool error;
+            Assert.Equal("from Dep", this.RunGx(string.Concat(library, "(Mod;Run)"), out error));
+            Assert.False(error);
+        }
+
+        [Fact]
         public void DestroyTool_DestroysTheOpenedToolAndFreesItsRecord()
         {
             bool error;
