@@ -218,7 +218,6 @@ namespace Geosoft.Bridging
                 Assembly gxNetAssembly = Assembly.GetAssembly((new Geosoft.Desktop.GXNet.CGX_NET()).GetType());
                 compilerParameter.ReferencedAssemblies.Add(gxNetAssembly.Location);
                 Microsoft.CSharp.CSharpCodeProvider compiler = new Microsoft.CSharp.CSharpCodeProvider();
-                // Both branches compile from files, so bSrc has no effect on the result.
                 if (!bSrc)
                 {
 
@@ -226,7 +225,7 @@ namespace Geosoft.Bridging
                 }
                 else
                 {
-                    compilerResult = compiler.CompileAssemblyFromFile(compilerParameter, pcSource);
+                    compilerResult = compiler.CompileAssemblyFromSource(compilerParameter, pcSource);
                 }
             }
             catch (Exception exception)

@@ -179,6 +179,15 @@ namespace Geosoft.Bridging.Tests
         }
 
         [Fact]
+        public void RunOnTheFlyGx_CompilesSourceTextWhenSrcIsSet()
+        {
+            string[] sources = new string[] { "public class Text { public static string Run(Geosoft.Desktop.GXNetX.CGX_NET hGX) { return \"from text\"; } }" };
+            bool error;
+            Assert.Equal("from text", this.m_pBridge.RunOnTheFlyGx(g_pGXX, "", sources, sources.Length, "Text", "Run", true, &error));
+            Assert.False(error);
+        }
+
+        [Fact]
         public void SetModulePaths_DependencyInModuleFolderLoads()
         {
             string dependency = Path.Combine(this.m_szFolder, "Dep.dll");
