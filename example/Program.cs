@@ -33,7 +33,6 @@ namespace Geosoft.Bridging.Example
             }
             bridge.DestroyTool();
             bridge.Dispose();
-            GXNetBridge.g_hMessageThread.Abort();
             return bError ? 1 : 0;
         }
     }

@@ -253,6 +253,7 @@ namespace Geosoft.Bridging
                         CSYS.ErrorTag(gx, "%3", error.Column.ToString());
                         CSYS.ErrorTag(gx, "%4", error.ErrorNumber);
                         CSYS.ErrorTag(gx, "%5", error.ErrorText);
+                        gx.Dispose();
                         *bError = true;
                         return null;
                     }
@@ -270,6 +271,7 @@ namespace Geosoft.Bridging
                         CSYS.WriteDebugLog(gx, string.Format("{0}({1},{2}): warning {3}: {4}", new object[] { error.FileName, error.Line.ToString(), error.Column.ToString(), error.ErrorNumber, error.ErrorText }));
                     }
                 }
+                gx.Dispose();
             }
             // Replaces whatever assembly was loaded earlier, so later Run calls on this bridge use
             // the compiled script.
@@ -352,6 +354,7 @@ namespace Geosoft.Bridging
                     {
                         GXNetBridge.g_hMessageThread = new Thread(new ThreadStart(GXNetBridge.BeginMessageLoop));
                         GXNetBridge.g_hMessageThread.Name = "GeosoftMessageContextThread";
+                        GXNetBridge.g_hMessageThread.IsBackground = true;
                         GXNetBridge.g_hMessageThread.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
                         GXNetBridge.g_hMessageThread.CurrentUICulture = System.Globalization.CultureInfo.InvariantCulture;
                         GXNetBridge.g_hMessageThread.Start();
@@ -498,9 +501,8 @@ internal class MessageContext : ApplicationContext
         {
             try
             {
-                // Sleeps forever, so the constructor returns only when the thread is aborted, at
-                // which point it exits the thread's message loop.
-                Thread.Sleep(-1);
+                // Returns at once, so that Application.Run pumps the thread's messages until the
+                // thread is aborted or exits its message loop.
                 completed = true;
             }
             catch (ThreadAbortException)

@@ -89,6 +89,12 @@ namespace Geosoft.Bridging.Tests
                 Assert.Same(thread, GXNetBridge.g_hMessageThread);
                 Assert.Equal("GeosoftMessageContextThread", thread.Name);
                 Assert.True(thread.IsAlive);
+                Assert.True(thread.IsBackground);
+                // The message loop's context is built without blocking, so Application.Run is entered.
+                Thread builder = new Thread(() => Activator.CreateInstance(typeof(GXNetBridge).Assembly.GetType("MessageContext"), true));
+                builder.IsBackground = true;
+                builder.Start();
+                Assert.True(builder.Join(5000));
                 Assert.Equal(CultureInfo.InvariantCulture, Thread.CurrentThread.CurrentCulture);
             }
             finally
