@@ -7,8 +7,8 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using global::GeoEngine.Core.GXNetX.Windows;
-using global::GeoEngine.Core.GXNetX;
+using GeoEngine.Core.GXNetX.Windows;
+using GeoEngine.Core.GXNetX;
 using System.Runtime.InteropServices;
 
 namespace Geosoft.Bridging
@@ -32,7 +32,7 @@ namespace Geosoft.Bridging
 
         public static string g_VoxiModulePath;
 
-        public global::GeoEngine.Core.GXNetX.Windows.ToolControl m_pCtl;
+        public ToolControl m_pCtl;
 
         [DllImport("user32.dll")]
         private static extern bool DestroyWindow(IntPtr hWnd);
@@ -322,7 +322,7 @@ namespace Geosoft.Bridging
             }
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
         }
 

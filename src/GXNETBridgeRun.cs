@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
-using global::GeoEngine.Core.GXNetX.Windows;
+using GeoEngine.Core.GXNetX.Windows;
 
 namespace Geosoft.Bridging
 {
