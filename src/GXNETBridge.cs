@@ -48,7 +48,6 @@ namespace Geosoft.Bridging
         {
             string[] parts;
             string target;
-            string message;
             char[] separators;
             object result = null;
             *bError = false;
@@ -60,8 +59,7 @@ namespace Geosoft.Bridging
                 int num = pcCmd.LastIndexOf('(');
                 if (num == -1)
                 {
-                    message = string.Concat("Missing qualifiers in command string: ", pcCmd);
-                    throw new ApplicationException(message);
+                    throw new ApplicationException(string.Concat("Missing qualifiers in command string: ", pcCmd));
                 }
                 target = pcCmd.Substring(0, num);
                 string qualifiers = pcCmd.Substring(num);
@@ -72,8 +70,7 @@ namespace Geosoft.Bridging
                 parts = qualifiers.Split(separators);
                 if (parts == null)
                 {
-                    message = string.Concat("incorrect number of parameters in command string: ", pcCmd);
-                    throw new ApplicationException(message);
+                    throw new ApplicationException(string.Concat("incorrect number of parameters in command string: ", pcCmd));
                 }
                 int length = parts.Length;
                 // A library takes 4 or 5 parts and the extension is compared case-insensitively,
@@ -97,8 +94,7 @@ namespace Geosoft.Bridging
                 }
                 else if (parts.Length != 5 || string.Compare(Path.GetExtension(target), ".geoscript", true) != 0 && string.Compare(Path.GetExtension(target), ".cs", true) != 0)
                 {
-                    message = string.Concat("incorrect number of parameters in command string: ", pcCmd);
-                    throw new ApplicationException(message);
+                    throw new ApplicationException(string.Concat("incorrect number of parameters in command string: ", pcCmd));
                 }
                 else
                 {
@@ -119,12 +115,9 @@ namespace Geosoft.Bridging
 
         public unsafe int FindEntryPoints(void* pGXX, string pcDll, sbyte* szEntryList, int iEntryListSize)
         {
-            string message;
-
             int result = 0;
             StringBuilder entries = new StringBuilder();
             this.m_pGXX = pGXX;
-        
             try
             {
                 this.LoadAssembly(pcDll);
@@ -133,8 +126,7 @@ namespace Geosoft.Bridging
                 Type[] types = this.m_hAssembly.GetTypes();
                 if (types == null)
                 {
-                    message = string.Concat("unable to retrieve list of methods in assembly ", pcDll);
-                    throw new ApplicationException(message);
+                    throw new ApplicationException(string.Concat("unable to retrieve list of methods in assembly ", pcDll));
                 }
                 else
                 {
@@ -220,7 +212,6 @@ namespace Geosoft.Bridging
                 Microsoft.CSharp.CSharpCodeProvider compiler = new Microsoft.CSharp.CSharpCodeProvider();
                 if (!bSrc)
                 {
-
                     compilerResult = compiler.CompileAssemblyFromFile(compilerParameter, pcSource);
                 }
                 else
@@ -239,9 +230,7 @@ namespace Geosoft.Bridging
             // run, while warnings are only logged.
             if (compilerResult.Errors.Count != 0)
             {
-                IntPtr gxxHandle = new IntPtr(this.m_pGXX);
-                CGX_NET gx = new CGX_NET(gxxHandle);
-
+                CGX_NET gx = new CGX_NET(new IntPtr(this.m_pGXX));
                 for (int i = 0; i < compilerResult.Errors.Count; i++)
                 {
                     error = compilerResult.Errors[i];
@@ -290,15 +279,10 @@ namespace Geosoft.Bridging
             {
                 if (this.m_pCtl != null)
                 {
-                    UserControl control = this.m_pCtl;
                     // The native window is destroyed before Dispose. After this the handle is no
                     // longer valid, and failures are reported rather than rethrown.
-                    DestroyWindow(control.Handle);
-                    control = null;
-                    if (this.m_pCtl != null)
-                    {
-                        ((IDisposable)this.m_pCtl).Dispose();
-                    }
+                    DestroyWindow(this.m_pCtl.Handle);
+                    this.m_pCtl.Dispose();
                     this.m_pCtl = null;
                 }
             }
@@ -334,8 +318,6 @@ namespace Geosoft.Bridging
 
         public static void StartApplication()
         {
-
-            Exception exception = null;
             try
             {
                 GXNetBridge.g_iStartAppRefCount = GXNetBridge.g_iStartAppRefCount + 1;
@@ -361,17 +343,14 @@ namespace Geosoft.Bridging
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception exception)
             {
-                exception = ex;
                 MessageBox.Show(string.Concat("Unable to initialize .NET subsystem", exception.Message), "OMDotNetBridge.dll", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
-
         }
 
         public static void SetModulePaths(string pcModulePath)
         {
-            Exception exception = null;
             try
             {
                 GXNetBridge.g_VoxiModulePath = pcModulePath;
@@ -379,9 +358,8 @@ namespace Geosoft.Bridging
                 // every failed load. Only the last path set is used.
                 AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(GXNetBridge.ResolveAssemblyEventHandler);
             }
-            catch (Exception ex)
+            catch (Exception exception)
             {
-                exception = ex;
                 MessageBox.Show(string.Concat("Unable to initialize .NET subsystem", exception.Message), "OMDotNetBridge.dll", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
         }
@@ -433,16 +411,13 @@ namespace Geosoft.Bridging
             // reads as part of a sentence.
             if (pcReason.Length > 0)
             {
-                CGX_NET gx;
                 bool showMessage = true;
                 string reason;
                 if (this.m_pGXX != null)
                 {
                     try
                     {
-                        gx = null;
-                        IntPtr gxxHandle = new IntPtr(this.m_pGXX);
-                        gx = new CGX_NET(gxxHandle);
+                        CGX_NET gx = new CGX_NET(new IntPtr(this.m_pGXX));
                         // A reason that already ends with "." or ". " uses message 10002; any
                         // other reason uses 10000.
                         if ((pcReason.EndsWith(".") || pcReason.EndsWith(". ") ? false : true))

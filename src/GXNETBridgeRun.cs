@@ -45,21 +45,18 @@ namespace Geosoft.Bridging
 
         public unsafe object Run(string pcClass, string pcMethod, bool bGeoGxNet, bool* bError, object[] @params, string pcTarget, string pcOption)
         {
-            string message;
             object result = null;
             try
             {
                 Type type = this.m_hAssembly.GetType(pcClass);
                 if (type == null || !type.IsPublic)
                 {
-                    message = string.Concat("Unable to find public class ", pcClass);
-                    throw new ApplicationException(message);
+                    throw new ApplicationException(string.Concat("Unable to find public class ", pcClass));
                 }
                 MethodInfo methodInfo = type.GetMethod(pcMethod);
                 if (methodInfo == null)
                 {
-                    message = string.Concat("Unable to find public method ", pcMethod, " in class ", pcClass);
-                    throw new ApplicationException(message);
+                    throw new ApplicationException(string.Concat("Unable to find public method ", pcMethod, " in class ", pcClass));
                 }
                 // The host library takes the GX handle itself; other libraries and scripts take it
                 // wrapped. The option, when the command has one, comes next, then the parameters.
