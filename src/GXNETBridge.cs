@@ -56,13 +56,13 @@ namespace Geosoft.Bridging
             {
                 // The last '(' splits the command, so a path that itself contains '(' still works.
                 // "a\b.dll(NS.Cls;Run)" gives target "a\b.dll" and qualifiers "(NS.Cls;Run)".
-                int num = pcCmd.LastIndexOf('(');
-                if (num == -1)
+                int qualifierStart = pcCmd.LastIndexOf('(');
+                if (qualifierStart == -1)
                 {
                     throw new ApplicationException(string.Concat("Missing qualifiers in command string: ", pcCmd));
                 }
-                target = pcCmd.Substring(0, num);
-                string qualifiers = pcCmd.Substring(num);
+                target = pcCmd.Substring(0, qualifierStart);
+                string qualifiers = pcCmd.Substring(qualifierStart);
                 separators = new char[] { '(', ')', ';' };
                 // Splitting on '(', ')' and ';' leaves empty first and last entries.
                 // "(NS.Cls;Run)" gives 4 parts with class at [1] and method at [2], and
@@ -111,7 +111,9 @@ namespace Geosoft.Bridging
         }
 
         public unsafe void RunGx(void* pGXX, string pcCmd, bool* bError)
-        { this.RunGxWithParams(pGXX, pcCmd, bError, null); }
+        {
+            this.RunGxWithParams(pGXX, pcCmd, bError, null);
+        }
 
         public unsafe int FindEntryPoints(void* pGXX, string pcDll, sbyte* szEntryList, int iEntryListSize)
         {
@@ -133,10 +135,7 @@ namespace Geosoft.Bridging
                     for (int i = 0; i < types.Length; i++)
                     {
                         Type type = types[i];
-                        if (!type.IsPublic)
-                        {
-                        }
-                        else if (type.IsClass)
+                        if (type.IsPublic && type.IsClass)
                         {
                             MethodInfo[] methods = type.GetMethods();
                             for (int j = 0; j < methods.Length; j++)
@@ -420,7 +419,7 @@ namespace Geosoft.Bridging
                         CGX_NET gx = new CGX_NET(new IntPtr(this.m_pGXX));
                         // A reason that already ends with "." or ". " uses message 10002; any
                         // other reason uses 10000.
-                        if ((pcReason.EndsWith(".") || pcReason.EndsWith(". ") ? false : true))
+                        if (!(pcReason.EndsWith(".") || pcReason.EndsWith(". ")))
                         {
                             CSYS.Error(gx, "", "OMDotNetBridge.dll", 10000);
                         }
