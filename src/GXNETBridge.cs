@@ -487,7 +487,8 @@ internal class MessageContext : ApplicationContext
         }
         finally
         {
-            // The context is disposed only when neither the sleep nor the abort handler completed.
+            // The context is disposed only when neither the constructor's body nor the abort handler
+            // completed.
             if (!completed)
             {
                 base.Dispose(true);
